@@ -201,7 +201,7 @@ public static class CalvonixDbInitializer
                 Type = RoomType.Retail,
                 DefaultRateId = retailRate.Id,
                 DisplayOrder = 999,
-                Status = RoomStatus.Available,
+                Status = RoomStatus.Idle,
                 IsActive = false
             };
             db.Rooms.Add(retailRoom);
@@ -225,7 +225,7 @@ public static class CalvonixDbInitializer
                     Type = RoomType.Mahjong,
                     DefaultRateId = defaultRateId,
                     DisplayOrder = i,
-                    Status = RoomStatus.Available
+                    Status = RoomStatus.Idle
                 });
             }
             db.SaveChanges();

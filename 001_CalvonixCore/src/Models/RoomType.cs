@@ -8,4 +8,5 @@ public enum RoomType
     Mahjong = 0,
     Billiards = 1,
     Other = 2,
+    Retail = 3,
 }

@@ -46,15 +46,15 @@ public class SessionService
         };
         db.Sessions.Add(session);
         var room = db.Rooms.Find(roomId);
-        if (room != null) room.Status = RoomStatus.InUse;
-        // Save first so the database assigns session.Id. The Open event below needs that Id, so
+        if (room != null) room.Status = RoomStatus.Active;
+        // Save first so the database assigns session.Id. The Created event below needs that Id, so
         // this save must come before LogEvent.
         db.SaveChanges();
 
         var rate = db.Rates.Find(rateId);
         var customerName = customerId != null ? db.Customers.Find(customerId.Value)?.Name : null;
         var desc = $"开台 计费={rate?.Name ?? "?"}" + (customerName != null ? $", 顾客={customerName}" : "");
-        LogEvent(db, session.Id, SessionEventType.Open, desc);
+        LogEvent(db, session.Id, SessionEventType.Created, desc);
         db.SaveChanges();
 
         return session;
@@ -173,7 +173,7 @@ public class SessionService
         if (session == null || session.IsClosed || session.IsPaused) return;
         session.IsPaused = true;
         session.PausedAt = DateTime.Now;
-        LogEvent(db, session.Id, SessionEventType.Pause, "暂停计时");
+        LogEvent(db, session.Id, SessionEventType.Paused, "暂停计时");
         db.SaveChanges();
     }
 
@@ -192,7 +192,7 @@ public class SessionService
         var elapsed = TimeSpan.FromSeconds(seconds);
         // The minute count is truncated, so 119 s shows as 1 minute. The full seconds are still
         // added to PausedSeconds.
-        LogEvent(db, session.Id, SessionEventType.Resume, $"恢复计时（暂停了 {(int)elapsed.TotalMinutes} 分钟）");
+        LogEvent(db, session.Id, SessionEventType.Resumed, $"恢复计时（暂停了 {(int)elapsed.TotalMinutes} 分钟）");
         db.SaveChanges();
     }
 
@@ -200,12 +200,12 @@ public class SessionService
     public int CleanupInconsistencies()
     {
         using var db = _dbf.CreateDbContext();
-        // An orphan is an open, non-quick-sale session whose room is not marked InUse. It is
+        // An orphan is an open, non-quick-sale session whose room is not marked Active. It is
         // deleted together with its product lines.
         var orphans = db.Sessions
             .Include(s => s.Products)
             .Include(s => s.Room)
-            .Where(s => !s.IsClosed && !s.IsQuickSale && s.Room != null && s.Room.Status != RoomStatus.InUse)
+            .Where(s => !s.IsClosed && !s.IsQuickSale && s.Room != null && s.Room.Status != RoomStatus.Active)
             .ToList();
         foreach (var session in orphans)
         {
@@ -214,15 +214,15 @@ public class SessionService
         }
         var fixed_ = orphans.Count;
 
-        // A room marked InUse with no open session is reset to Available. Each room adds one to
+        // A room marked Active with no open session is reset to Idle. Each room adds one to
         // the returned count.
         var roomsWithStaleStatus = db.Rooms
-            .Where(r => r.Status == RoomStatus.InUse
+            .Where(r => r.Status == RoomStatus.Active
                         && !db.Sessions.Any(s => s.RoomId == r.Id && !s.IsClosed))
             .ToList();
         foreach (var room in roomsWithStaleStatus)
         {
-            room.Status = RoomStatus.Available;
+            room.Status = RoomStatus.Idle;
             fixed_++;
         }
 
@@ -249,7 +249,7 @@ public class SessionService
         db.Sessions.Add(session);
         // Save before logging so the generated session Id is available for the event.
         db.SaveChanges();
-        LogEvent(db, session.Id, SessionEventType.Open, "新建零售订单");
+        LogEvent(db, session.Id, SessionEventType.Created, "新建零售订单");
         db.SaveChanges();
         return session.Id;
     }
@@ -266,7 +266,7 @@ public class SessionService
         // the new rate.
         var oldRateName = session.Rate?.Name ?? "?";
         session.RateId = newRateId;
-        LogEvent(db, session.Id, SessionEventType.RateChange, $"计费 {oldRateName} → {newRate.Name}");
+        LogEvent(db, session.Id, SessionEventType.RateChanged, $"计费 {oldRateName} → {newRate.Name}");
         db.SaveChanges();
         return true;
     }
@@ -278,7 +278,7 @@ public class SessionService
         if (session == null || session.IsClosed) return false;
         var oldStart = session.StartTime;
         session.StartTime = newStart;
-        LogEvent(db, session.Id, SessionEventType.StartTimeChange,
+        LogEvent(db, session.Id, SessionEventType.StartTimeChanged,
             $"开台时间 {oldStart:MM-dd HH:mm} → {newStart:MM-dd HH:mm}");
         db.SaveChanges();
         return true;
@@ -322,7 +322,7 @@ public class SessionService
 
         var room = db.Rooms.Find(session.RoomId);
         // Checkout leaves the room in cleaning instead of freeing it.
-        if (room != null) room.Status = RoomStatus.InCleaning;
+        if (room != null) room.Status = RoomStatus.AwaitingCleaning;
 
         var cashierName = cashierId != null ? db.Staff.Find(cashierId.Value)?.Name : null;
         // Converts the multiplier into the 折 wording. Example: discount 0.88 gives discountPct 12
@@ -351,7 +351,7 @@ public class SessionService
         var room = db.Rooms.Find(session.RoomId);
         db.Sessions.Remove(session);
         // Unlike checkout, cancelling frees the room immediately with no cleaning step.
-        if (room != null) room.Status = RoomStatus.Available;
+        if (room != null) room.Status = RoomStatus.Idle;
         db.SaveChanges();
     }
 }

@@ -71,18 +71,18 @@ public partial class DashboardViewModel : ObservableObject, IRefreshable
     {
         switch (card.Status)
         {
-            case RoomStatus.Available:
+            case RoomStatus.Idle:
                 ShowOpenSessionDialog(card.RoomId);
                 break;
-            case RoomStatus.InUse:
+            case RoomStatus.Active:
                 ShowActiveRoom(card.RoomId);
                 break;
-            case RoomStatus.Cleaning:
+            case RoomStatus.AwaitingCleaning:
                 // A cleaning room becomes available only after staff confirm; Reload then rebuilds
                 // the card with its new status.
                 if (_dlg.Confirm($"台桌 {card.RoomNumber} 已清洁完毕，标为空闲？", "确认"))
                 {
-                    _rooms.SetStatus(card.RoomId, RoomStatus.Available);
+                    _rooms.SetStatus(card.RoomId, RoomStatus.Idle);
                     Reload();
                 }
                 break;

@@ -22,7 +22,7 @@ public partial class RoomCardViewModel : ObservableObject
     public string TypeLabel => _room.Type switch
     {
         RoomType.Mahjong  => "麻将",
-        RoomType.Billiard => "桌球",
+        RoomType.Billiards => "桌球",
         _                 => "其他"
     };
     public RoomStatus Status => _room.Status;
@@ -40,8 +40,8 @@ public partial class RoomCardViewModel : ObservableObject
     public string StatusLabel => Status switch
     {
         RoomStatus.Idle     => "空闲",
-        RoomStatus.InUse    => "营业中",
-        RoomStatus.Cleaning => "待清洁",
+        RoomStatus.Active   => "营业中",
+        RoomStatus.AwaitingCleaning => "待清洁",
         _                   => ""
     };
 
@@ -67,8 +67,8 @@ public partial class RoomCardViewModel : ObservableObject
 
     public void RefreshElapsed()
     {
-        // Non-InUse rooms and closed or missing sessions clear both texts.
-        if (Status != RoomStatus.InUse || _session == null || _session.IsClosed)
+        // Non-Active rooms and closed or missing sessions clear both texts.
+        if (Status != RoomStatus.Active || _session == null || _session.IsClosed)
         {
             ElapsedText = "";
             ProductTotalText = "";
@@ -94,7 +94,7 @@ public partial class RoomCardViewModel : ObservableObject
                 BorderBrush = (System.Windows.Media.Brush)res["StatusIdleBorderBrush"];
                 Foreground = System.Windows.Media.Brushes.Black;
                 break;
-            case RoomStatus.InUse:
+            case RoomStatus.Active:
                 // Spending colours take precedence over the active colours.
                 if (HasSpending)
                 {
@@ -109,7 +109,7 @@ public partial class RoomCardViewModel : ObservableObject
                     Foreground = System.Windows.Media.Brushes.White;
                 }
                 break;
-            case RoomStatus.Cleaning:
+            case RoomStatus.AwaitingCleaning:
                 Background = (System.Windows.Media.Brush)res["StatusCleaningBrush"];
                 BorderBrush = (System.Windows.Media.Brush)res["StatusCleaningBorderBrush"];
                 Foreground = System.Windows.Media.Brushes.White;

@@ -36,7 +36,7 @@ public partial class RoomsManagementViewModel : ObservableObject, IRefreshable
     private static Room NewEmpty() => new()
     {
         Number = "",
-        Type = RoomType.SmallRoom,
+        Type = RoomType.Mahjong,
         IsActive = true,
         Status = RoomStatus.Idle
     };

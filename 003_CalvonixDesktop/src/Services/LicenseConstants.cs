@@ -14,6 +14,9 @@ public enum TunnelStatus
 public interface IRefreshable
 {
     void OnAppear();
+
+    /// <summary>Called when the screen is left, so it can stop its timers.</summary>
+    void OnDisappear() { }
 }
 
 public static class LicenseConstants

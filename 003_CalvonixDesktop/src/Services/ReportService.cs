@@ -56,6 +56,55 @@ public class ReportService
             ProductTotal=q.Sum(s=>s.ProductTotal),
             GrossTotal=q.Sum(s=>s.RoomCharge+s.ProductTotal),
             NetTotal=q.Sum(s=>s.Total),
+            DiscountTotal=bySession.Sum(s=>s.DiscountAmount),
             ByRoom=byRoom, BySession=bySession, ByProduct=byProduct };
     }
+}
+
+public class ReportSummary
+{
+    public DateTime From { get; set; }
+    public DateTime To { get; set; }
+    public int SessionCount { get; set; }
+    public decimal RoomChargeTotal { get; set; }
+    public decimal ProductTotal { get; set; }
+    /// <summary>折前合计（台费 + 商品）。</summary>
+    public decimal GrossTotal { get; set; }
+    /// <summary>实收合计。</summary>
+    public decimal NetTotal { get; set; }
+    public decimal DiscountTotal { get; set; }
+    public List<RoomRow> ByRoom { get; set; } = new();
+    public List<SessionRow> BySession { get; set; } = new();
+    public List<ProductRow> ByProduct { get; set; } = new();
+}
+
+public class RoomRow
+{
+    public string RoomNumber { get; set; } = "";
+    public int SessionCount { get; set; }
+    public decimal RoomCharge { get; set; }
+    public decimal ProductTotal { get; set; }
+    public decimal Total { get; set; }
+}
+
+public class SessionRow
+{
+    public int SessionId { get; set; }
+    public string RoomNumber { get; set; } = "";
+    public string RoomTitle { get; set; } = "";
+    public DateTime EndTime { get; set; }
+    public decimal RoomCharge { get; set; }
+    public decimal ProductTotal { get; set; }
+    public decimal Discount { get; set; }
+    public decimal DiscountAmount { get; set; }
+    public decimal Adjustment { get; set; }
+    public decimal Total { get; set; }
+    public bool IsQuickSale { get; set; }
+}
+
+public class ProductRow
+{
+    public string ProductName { get; set; } = "";
+    public int Quantity { get; set; }
+    public decimal Revenue { get; set; }
 }

@@ -57,13 +57,13 @@ public partial class OpenSessionViewModel : ObservableObject
 
         Rates.Clear();
         // Inactive rates and customers are listed too.
-        foreach (var r in _rates.GetAll(includeInactive: true)) Rates.Add(r);
+        foreach (var r in _rates.GetAll(activeOnly: false)) Rates.Add(r);
         // Prefers the room's default rate. If the room is missing or that rate is absent, it takes
         // the first rate. It is null when the list is empty, which Confirm rejects.
         SelectedRate = Rates.FirstOrDefault(r => r.Id == room?.DefaultRateId) ?? Rates.FirstOrDefault();
 
         Customers.Clear();
-        foreach (var c in _customers.GetAll(includeInactive: true)) Customers.Add(c);
+        foreach (var c in _customers.GetAll(activeOnly: false)) Customers.Add(c);
         SelectedCustomer = null;
 
         // Reset here because the field initializer sets the time only once per instance.

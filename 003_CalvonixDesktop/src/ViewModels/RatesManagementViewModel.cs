@@ -42,7 +42,7 @@ public partial class RatesManagementViewModel : ObservableObject, IRefreshable
     {
         Rates.Clear();
         // Include inactive rates so they can still be edited or re-enabled.
-        foreach (var r in _rates.GetAll(onlyActive: false)) Rates.Add(r);
+        foreach (var r in _rates.GetAll(activeOnly: false)) Rates.Add(r);
         ClearForm();
     }
 

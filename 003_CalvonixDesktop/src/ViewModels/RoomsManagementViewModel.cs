@@ -48,7 +48,7 @@ public partial class RoomsManagementViewModel : ObservableObject, IRefreshable
 
         Rates.Clear();
         // Only active rates are offered as a default rate.
-        foreach (var r in _rates.GetAll(onlyActive: true)) Rates.Add(r);
+        foreach (var r in _rates.GetAll(activeOnly: true)) Rates.Add(r);
 
         ClearForm();
     }

@@ -114,6 +114,10 @@ namespace Calvonix.Desktop
             // The window is created here, so it never appears before the database and licence
             // steps finish.
             var win = new MainWindow { DataContext = vm };
+            // App.xaml starts with explicit shutdown so that closing the licence dialog does not end
+            // the app; from here on it ends with the main window.
+            MainWindow = win;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
             win.Show();
         }
 

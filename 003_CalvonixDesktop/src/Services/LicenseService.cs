@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Calvonix.Core.Licensing;
 using Calvonix.Data;

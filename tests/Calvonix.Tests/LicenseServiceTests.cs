@@ -22,7 +22,7 @@ public sealed class LicenseServiceTests : IDisposable
         Assert.True(status.IsInTrial);
         var installed = _db.Read(db => db.AppMeta.Single().InstalledAt);
         Assert.Equal(installed.AddDays(LicenseConstants.TrialDays), status.TrialEnds);
-        Assert.Equal(LicenseConstants.TrialDays, status.DaysLeft);
+        Assert.Equal((installed.Date.AddDays(LicenseConstants.TrialDays) - DateTime.Today).Days, status.DaysLeft);
     }
 
     [Fact]

@@ -62,6 +62,7 @@ public partial class TunnelLauncher : ObservableObject
         catch (Exception ex)
         {
             _process = null;
+            p.Dispose();
             LastError = "无法启动 cloudflared：" + ex.Message;
             Status = TunnelStatus.Failed;
         }

@@ -11,7 +11,7 @@ namespace Calvonix.Desktop.Services;
 /// </summary>
 public class LicenseService
 {
-    public const string LicenseFileName = "license.calvonix";
+    private const string LicenseFileName = "license.calvonix";
 
     private readonly IDbContextFactory<CalvonixDbContext> _dbf;
     public LicenseService(IDbContextFactory<CalvonixDbContext> dbf) => _dbf = dbf;

@@ -165,6 +165,24 @@ public sealed class SessionServiceTests : IDisposable
     }
 
     [Fact]
+    public void ManualEntryLines_TakeAndReturnNoStock()
+    {
+        var manual = _db.Track("无码商品", 10);
+        var s = Open();
+        foreach (var qty in new[] { 2, 1, 1 }) _sessions.AddManualSessionProduct(s.Id, manual, "果盘", 20m, qty);
+        var lines = _sessions.GetById(s.Id)!.Products.OrderBy(p => p.Id).ToList();
+
+        Assert.Equal(3, _sessions.AdjustSessionProductQuantity(lines[0].Id, 1));
+        Assert.Equal(2, _sessions.AdjustSessionProductQuantity(lines[0].Id, -1));
+        Assert.Equal(0, _sessions.AdjustSessionProductQuantity(lines[1].Id, -1));
+        _sessions.RemoveSessionProduct(lines[0].Id);
+        _sessions.CancelSession(s.Id);
+
+        Assert.Equal(10, _db.Stock("无码商品"));
+        Assert.Equal(0, _db.Read(db => db.StockMovements.Count()));
+    }
+
+    [Fact]
     public void QuickSale_BillsGoodsOnlyOnTheRetailCounter()
     {
         var id = _sessions.CreateQuickSale();

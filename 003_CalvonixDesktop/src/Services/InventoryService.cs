@@ -14,11 +14,15 @@ public class InventoryService
 
     /// <summary>售出扣减；写入调用方的 context，由调用方保存。</summary>
     public void OnSold(CalvonixDbContext db, int productId, int qty, int? sessionId)
-        => Move(db, db.Products.Find(productId), -qty, StockMovementReason.Sale, sessionId);
+        => Move(db, SessionLineProduct(db, productId), -qty, StockMovementReason.Sale, sessionId);
 
     /// <summary>退回加回；写入调用方的 context，由调用方保存。</summary>
     public void OnRefunded(CalvonixDbContext db, int productId, int qty, int? sessionId)
-        => Move(db, db.Products.Find(productId), qty, StockMovementReason.Refund, sessionId);
+        => Move(db, SessionLineProduct(db, productId), qty, StockMovementReason.Refund, sessionId);
+
+    /// <summary>场次商品行的库存商品；无码商品的行添加时不扣库存，所以增减、删除、撤销时也不动库存。</summary>
+    private static Product? SessionLineProduct(CalvonixDbContext db, int productId)
+        => db.Products.Find(productId) is { IsManualEntry: false } p ? p : null;
 
     public void Purchase(int productId, int qty, string? note, int? staffId)
         => Change(productId, _ => qty, StockMovementReason.Purchase, note, staffId);

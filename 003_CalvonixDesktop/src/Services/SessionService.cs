@@ -132,15 +132,13 @@ public class SessionService
         using var db = _dbf.CreateDbContext();
         var sp = db.SessionProducts.Find(sessionProductId);
         if (sp == null) return 0;
-        // Manual-entry lines never took stock, so changing them moves none.
-        var movesStock = db.Products.Find(sp.ProductId)?.IsManualEntry != true;
         var newQty = sp.Quantity + delta;
         // When the quantity would drop to zero or below, the whole current quantity is refunded,
         // not the delta, and the line is removed. Example: a line of 3 with delta -5 refunds 3 and
         // returns 0.
         if (newQty <= 0)
         {
-            if (movesStock) _inventory.OnRefunded(db, sp.ProductId, sp.Quantity, sp.SessionId);
+            _inventory.OnRefunded(db, sp.ProductId, sp.Quantity, sp.SessionId);
             db.SessionProducts.Remove(sp);
             db.SaveChanges();
             return 0;
@@ -148,8 +146,8 @@ public class SessionService
 
         // Only the change is booked against stock. A delta of 0 moves no stock but still rewrites
         // the subtotal.
-        if (movesStock && delta > 0) _inventory.OnSold(db, sp.ProductId, delta, sp.SessionId);
-        else if (movesStock && delta < 0) _inventory.OnRefunded(db, sp.ProductId, -delta, sp.SessionId);
+        if (delta > 0) _inventory.OnSold(db, sp.ProductId, delta, sp.SessionId);
+        else if (delta < 0) _inventory.OnRefunded(db, sp.ProductId, -delta, sp.SessionId);
 
         sp.Quantity = newQty;
         sp.Subtotal = sp.UnitPrice * newQty;
@@ -162,9 +160,7 @@ public class SessionService
         using var db = _dbf.CreateDbContext();
         var sp = db.SessionProducts.Find(sessionProductId);
         if (sp == null) return;
-        // Manual-entry lines never took stock, so removing one returns none.
-        if (db.Products.Find(sp.ProductId)?.IsManualEntry != true)
-            _inventory.OnRefunded(db, sp.ProductId, sp.Quantity, sp.SessionId);
+        _inventory.OnRefunded(db, sp.ProductId, sp.Quantity, sp.SessionId);
         db.SessionProducts.Remove(sp);
         db.SaveChanges();
     }
@@ -345,11 +341,11 @@ public class SessionService
     public void CancelSession(int sessionId)
     {
         using var db = _dbf.CreateDbContext();
-        var session = db.Sessions.Include(x => x.Products).ThenInclude(p => p.Product).FirstOrDefault(x => x.Id == sessionId);
+        var session = db.Sessions.Include(x => x.Products).FirstOrDefault(x => x.Id == sessionId);
         if (session == null) return;
-        // Cancelling returns stock for every line but manual-entry ones, which never took any,
-        // before the lines are deleted, so stock stays in step with what was never sold.
-        foreach (var p in session.Products.Where(p => !p.Product.IsManualEntry))
+        // Cancelling returns stock for every line before the lines are deleted, so stock stays in
+        // step with what was never sold.
+        foreach (var p in session.Products)
             _inventory.OnRefunded(db, p.ProductId, p.Quantity, sessionId);
         db.SessionProducts.RemoveRange(session.Products);
         var room = db.Rooms.Find(session.RoomId);

@@ -54,7 +54,7 @@ public static class CalvonixDbInitializer
             db.SaveChanges();
         }
 
-        // P3-1: 客户表
+        // 客户表
         TryExecuteSql(db, """
             CREATE TABLE IF NOT EXISTS Customers (
                 Id INTEGER NOT NULL CONSTRAINT PK_Customers PRIMARY KEY AUTOINCREMENT,
@@ -66,7 +66,7 @@ public static class CalvonixDbInitializer
             );
             """);
 
-        // P3-1: 会话增加 CustomerId 外键
+        // 会话增加 CustomerId 外键
         AddColumnIfNotExists(db, "Sessions", "CustomerId", "INTEGER NULL REFERENCES Customers(Id) ON DELETE SET NULL");
 
         // 收银员表

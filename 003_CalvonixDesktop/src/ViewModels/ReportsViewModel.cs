@@ -16,11 +16,11 @@ public partial class ReportsViewModel : ObservableObject, IRefreshable
     private readonly DialogService _dlg;
 
     /// <summary>当前选中的快捷周期。</summary>
-    [ObservablePropertyAttribute]
-    [NotifyPropertyChangedForAttribute(nameof(IsToday))]
-    [NotifyPropertyChangedForAttribute(nameof(IsWeek))]
-    [NotifyPropertyChangedForAttribute(nameof(IsMonth))]
-    [NotifyPropertyChangedForAttribute(nameof(IsCustom))]
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsToday))]
+    [NotifyPropertyChangedFor(nameof(IsWeek))]
+    [NotifyPropertyChangedFor(nameof(IsMonth))]
+    [NotifyPropertyChangedFor(nameof(IsCustom))]
     private ReportPeriod period;
 
     public bool IsToday => Period == ReportPeriod.Today;
@@ -28,17 +28,17 @@ public partial class ReportsViewModel : ObservableObject, IRefreshable
     public bool IsMonth => Period == ReportPeriod.Month;
     public bool IsCustom => Period == ReportPeriod.Custom;
 
-    [ObservablePropertyAttribute] private DateTime customFrom = DateTime.Today;
-    [ObservablePropertyAttribute] private DateTime customTo = DateTime.Today;
-    [ObservablePropertyAttribute] private string rangeText = "";
+    [ObservableProperty] private DateTime customFrom = DateTime.Today;
+    [ObservableProperty] private DateTime customTo = DateTime.Today;
+    [ObservableProperty] private string rangeText = "";
 
     // 汇总区
-    [ObservablePropertyAttribute] private int sessionCount;
-    [ObservablePropertyAttribute] private decimal grossTotal;
-    [ObservablePropertyAttribute] private decimal netTotal;
-    [ObservablePropertyAttribute] private decimal roomChargeTotal;
-    [ObservablePropertyAttribute] private decimal productTotal;
-    [ObservablePropertyAttribute] private decimal discountTotal;
+    [ObservableProperty] private int sessionCount;
+    [ObservableProperty] private decimal grossTotal;
+    [ObservableProperty] private decimal netTotal;
+    [ObservableProperty] private decimal roomChargeTotal;
+    [ObservableProperty] private decimal productTotal;
+    [ObservableProperty] private decimal discountTotal;
 
     public ObservableCollection<RoomRow> ByRoom { get; } = new();
     public ObservableCollection<SessionRow> BySession { get; } = new();

@@ -20,9 +20,9 @@ public partial class RoomsManagementViewModel : ObservableObject, IRefreshable
     public ObservableCollection<Rate> Rates { get; } = new();
     public Array RoomTypes => Enum.GetValues(typeof(RoomType));
 
-    [ObservablePropertyAttribute] private Room? selected;
-    [ObservablePropertyAttribute] private bool isEditingExisting;
-    [ObservablePropertyAttribute] private Room editing = NewEmpty();
+    [ObservableProperty] private Room? selected;
+    [ObservableProperty] private bool isEditingExisting;
+    [ObservableProperty] private Room editing = NewEmpty();
 
     public RoomsManagementViewModel(RoomService rooms, RateService rates, DialogService dlg)
     {

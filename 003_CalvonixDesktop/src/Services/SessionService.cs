@@ -212,7 +212,7 @@ public class SessionService
             db.SessionProducts.RemoveRange(session.Products);
             db.Sessions.Remove(session);
         }
-        var fixed_ = orphans.Count;
+        var fixedCount = orphans.Count;
 
         // A room marked Active with no open session is reset to Idle. Each room adds one to
         // the returned count.
@@ -223,11 +223,11 @@ public class SessionService
         foreach (var room in roomsWithStaleStatus)
         {
             room.Status = RoomStatus.Idle;
-            fixed_++;
+            fixedCount++;
         }
 
-        if (fixed_ > 0) db.SaveChanges();
-        return fixed_;
+        if (fixedCount > 0) db.SaveChanges();
+        return fixedCount;
     }
 
     public int CreateQuickSale()

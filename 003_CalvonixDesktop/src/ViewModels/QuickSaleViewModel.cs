@@ -103,7 +103,7 @@ public partial class QuickSaleViewModel : ObservableObject
 
         CashierOptions.Clear();
         var staffs = _staff.GetAll(true);
-        foreach (var s2 in staffs) CashierOptions.Add(s2);
+        foreach (var s in staffs) CashierOptions.Add(s);
         // The cashier named "管理员" is preferred, else the first staff member. With no staff it is
         // null, and checkout receives no cashier id.
         SelectedCashier = staffs.FirstOrDefault(x => x.Name == "管理员") ?? staffs.FirstOrDefault();

@@ -332,7 +332,7 @@ public partial class ActiveRoomViewModel : ObservableObject, IRefreshable
     private void CancelSession()
     {
         if (_session == null) return;
-        if (!_dlg.Confirm($"撤销开台（清除本次消费记录）？", "确认")) return;
+        if (!_dlg.Confirm("撤销开台（清除本次消费记录）？", "确认")) return;
 
         _sessions.CancelSession(_session.Id);
         _timer.Stop();
